@@ -285,7 +285,14 @@ namespace VELVETOR.SetupEnvironment
         {
             if (this.InvokeRequired)
             {
-                this.Invoke((Action)(() => SetStatus(lbl, text, color)));
+                // The form may be closed while a status check runs, as after a silent setup, so the
+                // races around disposal are caught, as in RunSetupWorker's finally block.
+                try
+                {
+                    this.Invoke((Action)(() => SetStatus(lbl, text, color)));
+                }
+                catch (ObjectDisposedException) { }
+                catch (InvalidOperationException) { }
             }
             else
             {
