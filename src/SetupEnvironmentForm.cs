@@ -544,15 +544,13 @@ namespace VELVETOR.SetupEnvironment
 
         /// <summary>
         /// Unpacks one tool bundle into destFolder, overwriting existing files, and creates the
-        /// folder first. It throws FileNotFoundException only when no resource, no zip and no
-        /// matching loose folder exists. For example, with adb_tools.zip not embedded, it looks for
-        /// Internal\adb_tools.zip next to the exe, then under the D folder, then copies the D
-        /// adb_tools folder.
+        /// folder once a resource or zip is found. It throws FileNotFoundException only when no
+        /// resource, no zip and no matching loose folder exists. For example, with adb_tools.zip not
+        /// embedded, it looks for Internal\adb_tools.zip next to the exe, then under the D folder,
+        /// then copies the D adb_tools folder.
         /// </summary>
         private void InstallResourceOrFolder(string resName, string fallbackZip, string destFolder)
         {
-            if (!Directory.Exists(destFolder)) Directory.CreateDirectory(destFolder);
-
             // Manifest resource names must match exactly; a null stream means nothing is embedded
             // under that name.
             Stream resStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resName);
@@ -588,6 +586,9 @@ namespace VELVETOR.SetupEnvironment
                 }
             }
 
+            // Created only now: the iOS loose-folder test above looks at this very folder, which
+            // must not pass for installed tools just because this call created it.
+            if (!Directory.Exists(destFolder)) Directory.CreateDirectory(destFolder);
             using (resStream)
             using (ZipArchive archive = new ZipArchive(resStream, ZipArchiveMode.Read))
             {

@@ -86,6 +86,10 @@ public class SetupEnvironmentTests : IDisposable
     [Fact]
     public void SetupButtonWithNoBundleShowsTheErrorAndEnablesTheButtonAgain()
     {
+        // As on Windows, the iOS loose folder is the iOS destination; setup must not take it for
+        // installed tools once it has created it.
+        Process.Start("ln", "-s \"C:\\Tools/libimobiledevice\" \"C:\\Tools\\libimobiledevice\"").WaitForExit();
+
         List<string> log;
         Assert.Equal("Error", ClickSetup(out log));
         Assert.Contains("ERROR: Resource or zip file not found: libimobiledevice.zip", log);
