@@ -94,6 +94,9 @@ namespace VELVETOR.SetupEnvironment
                 this.WindowState = FormWindowState.Minimized;
                 this.ShowInTaskbar = false;
                 this.Visible = false;
+                // The worker starts before Application.Run would create the handle, and its Invoke
+                // calls need one, so the handle is created here.
+                this.CreateHandle();
                 // Passing true makes the worker close the form on success and suppress the error
                 // box on failure, so no dialog waits for a user.
                 RunSetupWorker(true);
