@@ -479,8 +479,8 @@ namespace VELVETOR.SetupEnvironment
                     {
                         // start-server launches the adb server in the background so that later adb
                         // calls find it already running.
-                        RunCommandHidden(adbPath, "start-server");
-                        Log("ADB server started successfully.");
+                        if (RunCommandHidden(adbPath, "start-server") != null) Log("ADB server started successfully.");
+                        else Log("Warning: Could not start ADB server.");
                     }
 
                     UpdateProgress(100, "Setup Environment completed successfully!");
@@ -844,7 +844,7 @@ namespace VELVETOR.SetupEnvironment
         /// <summary>
         /// Starts exe without a window and captures standard output. ReadToEnd blocks until the
         /// child closes its output, then the method waits up to three seconds for the child to
-        /// exit. Any failure returns an empty string.
+        /// exit. Any failure returns null.
         /// </summary>
         private string RunCommandHidden(string exe, string args)
         {
@@ -866,7 +866,7 @@ namespace VELVETOR.SetupEnvironment
                     return output;
                 }
             }
-            catch { return ""; }
+            catch { return null; }
         }
 
         /// <summary>
