@@ -122,9 +122,9 @@ namespace VELVETOR.SetupEnvironment
 
             string iconPath = "";
             try {
-                iconPath = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "ui\\icon\\mefarm.ico");
+                iconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ui\\icon\\mefarm.ico");
                 if (!File.Exists(iconPath)) {
-                    iconPath = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "mefarm.ico");
+                    iconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mefarm.ico");
                 }
                 if (File.Exists(iconPath)) {
                     this.Icon = new Icon(iconPath);
