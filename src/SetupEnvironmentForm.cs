@@ -185,10 +185,9 @@ namespace VELVETOR.SetupEnvironment
             this.Controls.Add(statusPanel);
 
             // --- ACTION BUTTON ---
-            int btnY = 260;
             btnOneClickSetup = new Button();
             btnOneClickSetup.Text = "⚡ 1-Click Setup Environment";
-            btnOneClickSetup.Location = new Point(24, btnY);
+            btnOneClickSetup.Location = new Point(24, 260);
             btnOneClickSetup.Size = new Size(618, 45);
             btnOneClickSetup.BackColor = Color.FromArgb(230, 161, 0);
             btnOneClickSetup.ForeColor = Color.Black;
